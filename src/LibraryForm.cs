@@ -74,9 +74,9 @@ namespace Cappy {
       bar.Items.Add(settings);
 
       signupButton = new IconButton("新規登録（無料）", null, dpi, primary: true) { Alignment = ToolStripItemAlignment.Right };
-      signupButton.Click += (s, e) => app.Account.ShowLogin(this, createAccount: true);
+      signupButton.Click += (s, e) => app.Account.ShowLogin(this, true);
       loginButton = new IconButton("ログイン", "user", dpi) { Alignment = ToolStripItemAlignment.Right };
-      loginButton.Click += (s, e) => app.Account.ShowLogin(this);
+      loginButton.Click += (s, e) => app.Account.ShowLogin(this, false);
 
       accountButton = new ToolStripDropDownButton { Alignment = ToolStripItemAlignment.Right, ImageScaling = ToolStripItemImageScaling.None };
       accountButton.Image = Icons.Render("user", Theme.Text, (int)(18 * dpi));

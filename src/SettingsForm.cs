@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
-using Cappy.Native;
 
 namespace Cappy {
 
@@ -419,8 +418,8 @@ internal class SettingsForm : Form {
             return;
         }
 
-        // server, token and accountEmail are not editable here, so they are carried over from the
-        // current config unchanged.
+        // server, token, accountEmail and accountPlan are not editable here, so they are carried
+        // over from the current config unchanged.
         Result = new AppConfig {
             mode = serverRadio.Checked ? "server" : "local",
             saveDir = dir,
@@ -432,6 +431,7 @@ internal class SettingsForm : Form {
             server = config.server,
             token = config.token,
             accountEmail = config.accountEmail,
+            accountPlan = config.accountPlan,
             openBrowser = openBrowserCheck.Checked,
             keepLocalCopy = keepLocalCheck.Checked
         };
