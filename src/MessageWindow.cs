@@ -85,7 +85,9 @@ namespace Cappy {
 
         public void Dispose() {
             UnregisterHotkey();
-            DestroyHandle();
+            // Mono's DestroyHandle takes every window for a control's and throws for this one,
+            // which would stop the app from exiting.
+            try { DestroyHandle(); } catch (InvalidCastException) { }
         }
     }
 }
