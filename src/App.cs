@@ -56,7 +56,7 @@ internal class App : ApplicationContext {
         this.captureItem.Font = new Font(this.captureItem.Font, FontStyle.Bold);
         menu.Items.Add(this.captureItem);
         menu.Items.Add("ライブラリを開く", icon("copy"), (s, e) => this.ShowLibrary(null));
-        menu.Items.Add("保存フォルダを開く", icon("folder"), (s, e) => Process.Start(this.config.SaveDirectory));
+        menu.Items.Add("保存フォルダを開く", icon("folder"), (s, e) => Process.Start("explorer.exe", "\"" + this.config.SaveDirectory + "\""));
         menu.Items.Add(new ToolStripSeparator());
         // ログイン前の項目（ログイン / 新規登録）とログイン後の項目を切り替える
         this.accountItem = new ToolStripMenuItem(string.Empty, icon("user")) { Enabled = false };
@@ -418,8 +418,9 @@ internal class App : ApplicationContext {
     public static void SetClipboard(object data) {
         // The clipboard call retries up to 5 times, 100 ms apart, because the clipboard may be
         // held by another process. Passing true keeps the data after this app exits. Failures are
-        // ignored.
-        try { Clipboard.SetDataObject(data, true, 5, 100); }
+        // ignored. A bitmap is copied, since Mono keeps the object itself until another program
+        // pastes and the callers dispose theirs.
+        try { Clipboard.SetDataObject(data is Bitmap ? new Bitmap((Bitmap)data) : data, true, 5, 100); }
         catch (Exception) { }
     }
 

@@ -350,7 +350,7 @@ namespace Cappy {
       if (paths.Count > 0)
         System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + paths[0] + "\"");
       else
-        System.Diagnostics.Process.Start(app.Config.SaveDirectory);
+        System.Diagnostics.Process.Start("explorer.exe", "\"" + app.Config.SaveDirectory + "\"");
     }
 
     void DeleteSelected() {

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -14,6 +17,7 @@ namespace Cappy.Tests {
     static class TestEnv {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "cappy-tests-" + Guid.NewGuid().ToString("N"));
         static readonly Control invoker;
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static;
 
         static TestEnv() {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
@@ -21,16 +25,20 @@ namespace Cappy.Tests {
             Directory.CreateDirectory(Root);
             var ready = new ManualResetEvent(false);
             Control created = null;
+            Exception failed = null;
             var thread = new Thread(() => {
-                created = new Control();
-                created.CreateControl();
+                try {
+                    created = new Control();
+                    created.CreateControl();
+                } catch (Exception ex) { failed = ex; }
                 ready.Set();
-                Application.Run();
+                if (failed == null) Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            ready.WaitOne();
+            // A UI thread that cannot start (no X display) fails every test instead of hanging them.
+            if (!ready.WaitOne(30000) || failed != null) throw new InvalidOperationException("the UI thread did not start", failed);
             invoker = created;
         }
 
@@ -64,15 +72,77 @@ namespace Cappy.Tests {
             return found;
         }
 
-        /// <summary>Waits for a MessageBox, answers it and returns its text.</summary>
+        /// <summary>Waits for a MessageBox, answers it and returns its title and text.</summary>
         public static string AnswerMessageBox(DialogResult answer, int ms = 10000) {
             Form box = null;
-            Assert.True(WaitUntil(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null, ms), "no message box");
+            Assert.True(WaitUntil(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.DialogResult == DialogResult.None)) != null, ms), "no message box");
             return Ui(() => {
-                string text = string.Join("\n", box.Controls.Cast<Control>().Select(c => c.Text).Where(t => !string.IsNullOrEmpty(t)));
+                // Mono's box draws its message itself and keeps it in a field; .NET's shows it in a label.
+                var field = box.GetType().GetField("msgbox_text", Hidden);
+                string text = field != null ? (string)field.GetValue(box)
+                    : string.Join("\n", box.Controls.Cast<Control>().Select(c => c.Text).Where(t => !string.IsNullOrEmpty(t)));
                 box.DialogResult = answer;
                 return box.Text + "\n" + text;
             });
+        }
+
+        /// <summary>Makes a call that opens a modal T, answers that (by default: closes it) and waits for the call.</summary>
+        public static async Task Modal<T>(Action call, Action<T> answer = null) where T : Form {
+            Task done = UiAsync(call);
+            T form = WaitForForm<T>();
+            if (answer != null) answer(form);
+            else Ui(() => form.DialogResult = DialogResult.Cancel);
+            await done;
+        }
+
+        /// <summary>The lines the Explorer stand-in (stubs/ on PATH) writes from now on.</summary>
+        public static Func<string[]> ExplorerLog() {
+            string log = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".log");
+            Environment.SetEnvironmentVariable("CAPPY_EXPLORER_LOG", log);
+            return () => File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+        }
+
+        /// <summary>The title and text of the balloon the app's tray icon shows now, or null.</summary>
+        public static string Balloon(App app) {
+            var tray = (NotifyIcon)typeof(App).GetField("tray", Hidden).GetValue(app);
+            var window = typeof(NotifyIcon).GetField("window", Hidden);
+            if (window == null) return tray.BalloonTipText == "" ? null : tray.BalloonTipTitle + "\n" + tray.BalloonTipText;
+            // Mono leaves BalloonTipText alone and shows a window of its own, owned by the icon's window.
+            return Ui(() => {
+                IntPtr owner = ((Control)window.GetValue(tray)).Handle;
+                Form balloon = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "BalloonWindow" && !f.IsDisposed
+                    && (IntPtr)f.GetType().GetProperty("OwnerHandle", Hidden).GetValue(f) == owner);
+                return balloon == null ? null : balloon.GetType().GetProperty("Title", Hidden).GetValue(balloon) + "\n" + balloon.Text;
+            });
+        }
+
+        /// <summary>The image on the clipboard, or null.</summary>
+        public static System.Drawing.Image ClipboardImage() {
+            // Mono's X11 clipboard serves an image to other programs but never hands it back to its
+            // own, so this reads the one it serves.
+            var x11 = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11");
+            var data = x11 == null ? null : x11.GetField("Clipboard", Hidden).GetValue(null);
+            return Ui(() => data == null ? Clipboard.GetImage()
+                : (System.Drawing.Image)data.GetType().GetField("image_source", Hidden).GetValue(data));
+        }
+
+        /// <summary>Closes every window still open and exits the app, so the next test starts clean (its hotkey freed).</summary>
+        public static void Close(App app) {
+            Ui(() => {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+                app.ExitThread();
+            });
+        }
+
+        /// <summary>The stand-in Cappy server, started on a free port.</summary>
+        public static CappyServer.Server StartServer() {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new CappyServer.Server(port);
+            server.Start();
+            return server;
         }
 
         /// <summary>A fresh default config with its own empty save folder, saved where the app reads it.</summary>
