@@ -2,29 +2,13 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CappyServer;
 using Xunit;
 
 namespace Cappy.Tests {
     public class AccountTests {
-        static int FreePort() {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        static Server StartServer() {
-            var server = new Server(FreePort());
-            server.Start();
-            return server;
-        }
-
         static T Field<T>(object o, string name) {
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
@@ -47,7 +31,7 @@ namespace Cappy.Tests {
 
         [Fact]
         public async Task SignupLoginRefreshAndLogout() {
-            using (var server = StartServer()) {
+            using (var server = TestEnv.StartServer()) {
                 TestEnv.FreshConfig(c => c.server = server.Url);
                 App app = TestEnv.Ui(() => new App("tray"));
                 Account account = app.Account;
@@ -84,13 +68,14 @@ namespace Cappy.Tests {
                 Assert.True(TestEnv.WaitUntil(() => account.IsPro));
                 Assert.Equal("pro", AppConfig.Load().accountPlan);
                 Assert.Equal("Proプラン · クラウド 0 枚（無制限）", account.Detail);
+                TestEnv.Close(app);
             }
         }
 
         [Fact]
         public void RefreshSignsOutOnlyOn401() {
-            using (var server = StartServer()) {
-                var config = new AppConfig { server = "http://127.0.0.1:" + FreePort(), accountEmail = "a@example.com", accountPlan = "pro" };
+            using (var server = TestEnv.StartServer()) {
+                var config = new AppConfig { server = "http://127.0.0.1:" + TestEnv.FreePort(), accountEmail = "a@example.com", accountPlan = "pro" };
                 config.SetToken("stale");
                 var account = new Account(() => config);
                 TestEnv.Ui(() => account.Refresh());
@@ -106,20 +91,20 @@ namespace Cappy.Tests {
 
         [Fact]
         public async Task ServerApiMapsErrors() {
-            using (var server = StartServer()) {
+            using (var server = TestEnv.StartServer()) {
                 var ex = await Assert.ThrowsAsync<ApiException>(() => ServerApi.Json(server.Url, "GET", "/api/me", "bad", null));
                 Assert.Equal(401, ex.Status);
                 Assert.Equal("unauthorized", ex.Code);
                 Assert.Equal("ログインの有効期限が切れました。もう一度ログインしてください", ex.Message);
             }
-            var down = await Assert.ThrowsAsync<ApiException>(() => ServerApi.Json("http://127.0.0.1:" + FreePort(), "GET", "/api/me", "x", null));
+            var down = await Assert.ThrowsAsync<ApiException>(() => ServerApi.Json("http://127.0.0.1:" + TestEnv.FreePort(), "GET", "/api/me", "x", null));
             Assert.Equal(0, down.Status);
             Assert.Equal("network", down.Code);
         }
 
         [Fact]
         public async Task ProCaptureUploadsAndFailureKeepsImage() {
-            using (var server = StartServer()) {
+            using (var server = TestEnv.StartServer()) {
                 var session = await ServerApi.Json(server.Url, "POST", "/api/signup", null, new { email = "pro@example.com", password = "password1" });
                 server.SetPlan("pro@example.com", "pro");
                 var config = TestEnv.FreshConfig(c => {
@@ -145,8 +130,8 @@ namespace Cappy.Tests {
                 TestEnv.Ui(() => output.Invoke(app, new object[] { new Bitmap(3, 4), second }));
                 Assert.True(TestEnv.WaitUntil(() => File.Exists(second)));
                 using (var kept = App.LoadBitmap(second)) Assert.Equal(new Size(3, 4), kept.Size);
-                // Mono reads no image back from the clipboard: that the URL gave way is what shows here.
-                Assert.False(TestEnv.Ui(() => Clipboard.ContainsText()));
+                Assert.Equal(new Size(3, 4), TestEnv.ClipboardImage().Size);
+                TestEnv.Close(app);
             }
         }
     }

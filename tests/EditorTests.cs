@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CappyServer;
 using Xunit;
 
 namespace Cappy.Tests {
@@ -52,18 +49,9 @@ namespace Cappy.Tests {
             return bmp;
         }
 
-        static int FreePort() {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task EditJobBehindProDrawsAndSavesNumberedCopies() {
-            using (var server = new Server(FreePort())) {
-                server.Start();
+            using (var server = TestEnv.StartServer()) {
                 string email = "editor@example.com";
                 var signup = await ServerApi.Json(server.Url, "POST", "/api/signup", null, new { email, password = "password1" });
                 TestEnv.FreshConfig(c => { c.server = server.Url; c.token = (string)signup["token"]; c.accountEmail = email; c.accountPlan = "free"; c.copy = "none"; });
@@ -114,6 +102,7 @@ namespace Cappy.Tests {
                 ed = Open(app, file);
                 Call(ed, "Accept");
                 Assert.Equal(new[] { "shot-edit.png", "shot-edit2.png", "shot.png" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+                TestEnv.Close(app);
             }
         }
 

@@ -134,13 +134,18 @@ namespace Cappy.Tests {
             });
         }
 
-        /// <summary>The stand-in Cappy server, started on a free port.</summary>
-        public static CappyServer.Server StartServer() {
+        /// <summary>A loopback port nothing listens on.</summary>
+        public static int FreePort() {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new CappyServer.Server(port);
+            return port;
+        }
+
+        /// <summary>The stand-in Cappy server, started on a free port.</summary>
+        public static CappyServer.Server StartServer() {
+            var server = new CappyServer.Server(FreePort());
             server.Start();
             return server;
         }

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -19,12 +17,7 @@ namespace Cappy.Tests {
         static string Local { get { return TestEnv.Root != null ? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) : null; } }
 
         static CappyServer.Server StartServer() {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new CappyServer.Server(port);
-            server.Start();
+            var server = TestEnv.StartServer();
             TestEnv.FreshConfig(c => c.server = server.Url);
             return server;
         }
