@@ -1,9 +1,6 @@
 // The icons, the tray icon and the shutter sound are art that is missing here: each is a blank
 // placeholder of the asked size until the art is added.
-using System;
 using System.Drawing;
-using System.IO;
-using System.Media;
 
 namespace Cappy {
     static class Icons {
@@ -19,22 +16,8 @@ namespace Cappy {
     }
 
     static class Sound {
-        // 0.1 s of silence as 8 kHz 8-bit mono WAV.
-        public static void PlayShutter() {
-            try {
-                var wav = new MemoryStream();
-                var w = new BinaryWriter(wav);
-                int samples = 800;
-                w.Write(new[] { 'R', 'I', 'F', 'F' }); w.Write(36 + samples);
-                w.Write(new[] { 'W', 'A', 'V', 'E', 'f', 'm', 't', ' ' }); w.Write(16);
-                w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
-                w.Write(new[] { 'd', 'a', 't', 'a' }); w.Write(samples);
-                for (int i = 0; i < samples; i++) w.Write((byte)128);
-                wav.Position = 0;
-                new SoundPlayer(wav).Play();
-            } catch (Exception) {
-                // No audio device: the capture goes on silently.
-            }
-        }
+        // The shutter sound is missing art, so the capture stays silent until it is added. (A blank
+        // WAV is no stand-in: Mono's SoundPlayer spins for ever where there is no audio device.)
+        public static void PlayShutter() { }
     }
 }
