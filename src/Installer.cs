@@ -70,7 +70,7 @@ namespace Cappy {
                     Directory.Delete(Dir, true);
                 } catch (Exception) when (IsInstalledCopy && Environment.OSVersion.Platform == PlatformID.Win32NT) {
                     // Windows keeps a running exe, and this one runs from the folder: cmd removes it once we have exited.
-                    Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Dir + "\"") { CreateNoWindow = true, UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo("cmd.exe", "/c ping -n 3 localhost >nul & rmdir /s /q \"" + Dir + "\"") { CreateNoWindow = true, UseShellExecute = false });
                 }
             } catch (Exception ex) {
                 MessageBox.Show("アンインストールできませんでした。\n" + ex.Message, "Cappy", MessageBoxButtons.OK, MessageBoxIcon.Error);
