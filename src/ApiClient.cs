@@ -57,7 +57,11 @@ namespace Cappy
                         // an array.
                         data = await client.UploadDataTaskAsync(url, method, body ?? new byte[0]);
                     }
-                    Dictionary<string, object> result = Parse(data);
+                    Dictionary<string, object> result;
+                    // A success body that is not a JSON object (a proxy's page, say) fails like any
+                    // other server error, so the callers that catch ApiException stay up.
+                    try { result = Parse(data); }
+                    catch (Exception ex) { throw new ApiException(200, "", "サーバーの応答を読めません: " + ex.Message); }
                     // An empty response body becomes an empty dictionary, so callers never get
                     // null.
                     return result ?? new Dictionary<string, object>();

@@ -170,7 +170,7 @@ internal class App : ApplicationContext {
             this.ShowLibrary(null);
             this.Balloon("バージョン " + Updater.CurrentVersion + " に更新しました。", ToolTipIcon.Info, null, "Cappy");
         } else if (command.StartsWith("edit:")) this.OpenEditor(command.Substring(5));
-        else this.ShowLibrary(null);
+        else if (command != "tray") this.ShowLibrary(null);
     }
 
     /// <summary>失敗理由を返す。成功時は null</summary>

@@ -50,9 +50,9 @@ namespace Cappy {
             // and it holds the mutex for as long as Application.Run runs.
             using (Mutex mutex = new Mutex(true, "Cappy.SingleInstance", out first)) {
                 if (!first) {
-                    // The running instance is asked to show itself rather than
-                    // being sent the tray toggle.
-                    MessageWindow.Send(mode == "tray" ? "show" : mode);
+                    // The running instance gets the mode as it is, so --tray stays
+                    // silent there too.
+                    MessageWindow.Send(mode);
                     return;
                 }
                 // No instance is running, so there is nothing to stop, and

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -100,6 +101,22 @@ namespace Cappy.Tests {
             var down = await Assert.ThrowsAsync<ApiException>(() => ServerApi.Json("http://127.0.0.1:" + TestEnv.FreePort(), "GET", "/api/me", "x", null));
             Assert.Equal(0, down.Status);
             Assert.Equal("network", down.Code);
+
+            // A proxy that answers 200 with a page of its own: a failure the callers catch, not a crash.
+            string proxyUrl = "http://127.0.0.1:" + TestEnv.FreePort();
+            var proxy = new HttpListener();
+            proxy.Prefixes.Add(proxyUrl + "/");
+            proxy.Start();
+            try {
+                proxy.BeginGetContext(r => {
+                    var response = proxy.EndGetContext(r).Response;
+                    byte[] page = Encoding.UTF8.GetBytes("<html>sign in to the network</html>");
+                    response.OutputStream.Write(page, 0, page.Length);
+                    response.Close();
+                }, null);
+                var odd = await Assert.ThrowsAsync<ApiException>(() => ServerApi.Json(proxyUrl, "GET", "/api/me", "x", null));
+                Assert.Equal(200, odd.Status);
+            } finally { proxy.Close(); }
         }
 
         [Fact]

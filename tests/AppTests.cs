@@ -59,6 +59,8 @@ namespace Cappy.Tests {
 
             app = Start("tray");
             try {
+                // A second --tray launch hands "tray" over, and that stays silent too.
+                Call(app, "RunCommand", "tray");
                 Assert.False(TestEnv.WaitUntil(() => Application.OpenForms.Cast<Form>().Any(f => f.GetType().Namespace == "Cappy"), 1000));
                 Assert.Null(TestEnv.Balloon(app));
                 // What a second launch hands over: --capture, then --exit.
