@@ -232,7 +232,7 @@ internal class App : ApplicationContext {
         try { this.config.Save(); }
         catch (Exception ex) { MessageBox.Show("設定を保存できませんでした。\n" + ex.Message, "Cappy"); }
         this.captureItem.ShortcutKeyDisplayString = this.config.hotkey;
-        this.editAfterItem.Checked = this.config.editAfterCapture;
+        this.editAfterItem.Checked = this.config.editAfterCapture && account.IsPro;
         this.tray.Text = "Cappy (" + this.config.hotkey + ")";
         if (this.library != null && !this.library.IsDisposed) this.library.Reload(null);
     }

@@ -381,7 +381,16 @@ namespace Cappy {
 
     // 図形の上なら図形の操作を、背景ならコピー・保存・元に戻す操作を並べる
     void ShowContextMenu(Point location) {
-      if (contextMenu != null) contextMenu.Dispose();
+      if (contextMenu != null) {
+        // Disposing a menu leaves its item images and font, made anew for each menu, so they go here.
+        foreach (ToolStripItem item in contextMenu.Items) {
+          var colors = item as ToolStripMenuItem;
+          if (colors != null && colors.HasDropDownItems) foreach (ToolStripItem swatch in colors.DropDownItems) swatch.Image.Dispose();
+          if (item.Image != null) item.Image.Dispose();
+        }
+        contextMenu.Dispose();
+        contextMenu.Font.Dispose();
+      }
       contextMenu = new ContextMenuStrip {
         Renderer = new ThemedRenderer(),
         Font = Theme.UiFont(9.5f, FontStyle.Regular),
@@ -854,6 +863,8 @@ namespace Cappy {
       string text = box.Text.Replace("\r\n", "\n").TrimEnd('\n', ' ');
       canvas.Controls.Remove(host);
       host.Dispose();
+      // Disposing the box leaves the font that BeginTextEdit or SelectWidth made for it.
+      box.Font.Dispose();
       var existing = editingText;
       editingText = null;
 
