@@ -6,14 +6,12 @@ namespace Cappy
     // 古い既定値のままだと TLS 1.2 以降で話せないので、使える新しいものを足す。
     internal static class NetSetup
     {
-        private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
-
         public static void EnsureModernTls()
         {
             try
             {
                 // OR keeps whatever protocols were already enabled and only adds to them.
-                ServicePointManager.SecurityProtocol |= Tls13 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12;
             }
             catch (NotSupportedException)
             {
