@@ -85,7 +85,7 @@ internal class App : ApplicationContext {
         tray.Icon = AppIcon.Small();
         tray.Text = "Cappy (" + this.config.hotkey + ")";
         tray.ContextMenuStrip = menu;
-        account.Changed += new Action(UpdateAccountMenu);
+        account.Changed += UpdateAccountMenu;
         UpdateAccountMenu();
         account.Refresh();
         tray.Visible = true;
@@ -304,15 +304,14 @@ internal class App : ApplicationContext {
             if (this.config.editAfterCapture && this.account.IsPro) {
                 // The captured bitmap goes to the editor instead of Output. Output disposes
                 // whatever it is given, and the editor still needs this bitmap.
-                var original = (Bitmap)shot;
-                var editor = new Editor(original, "新規キャプチャ");
+                var editor = new Editor(shot, "新規キャプチャ");
                 editor.Saved += (result, edited) => {
                     string newPath = this.NewCapturePath();
                     // If nothing was edited, the result is written under the plain capture name
                     // and no "-edit" file is created.
                     if (!edited) { this.Output(result, newPath); return; }
                     if (this.SavesLocally) {
-                        try { original.Save(newPath, ImageFormat.Png); }
+                        try { shot.Save(newPath, ImageFormat.Png); }
                         catch (Exception ex) { MessageBox.Show("元画像の保存に失敗しました。\n" + ex.Message, "Cappy"); }
                     }
                     // If it was edited, the original keeps the plain name (when saving locally)
@@ -321,7 +320,7 @@ internal class App : ApplicationContext {
                 };
                 // The unedited original lives only until the editor closes. Saving it inside the
                 // Saved handler relies on Saved firing before FormClosed.
-                editor.FormClosed += (s, e) => original.Dispose();
+                editor.FormClosed += (s, e) => shot.Dispose();
                 editor.Show();
             } else {
                 this.Output(shot, this.NewCapturePath());

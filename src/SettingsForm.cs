@@ -175,7 +175,7 @@ internal class SettingsForm : Form {
             BackColor = SystemColors.Window,
             ShortcutsEnabled = false
         };
-        hotkeyBox.KeyDown += new KeyEventHandler(HotkeyKeyDown);
+        hotkeyBox.KeyDown += HotkeyKeyDown;
         // Keys that otherwise move focus would slip past the KeyDown capture.
         hotkeyBox.PreviewKeyDown += delegate(object s, PreviewKeyDownEventArgs e) {
             e.IsInputKey = true;
