@@ -344,7 +344,7 @@ namespace Cappy {
     void CopyImage() {
       // A fresh bitmap is handed over because the layer is disposed and replaced on the next
       // Rebuild.
-      using (var bmp = new Bitmap(layer)) App.SetClipboard(new Bitmap(bmp));
+      App.SetClipboard(new Bitmap(layer));
       Flash("画像をクリップボードにコピーしました");
     }
 
@@ -611,12 +611,12 @@ namespace Cappy {
     }
 
     void DrawFloatButton(Graphics g, RectangleF r, string icon, bool hover, bool danger) {
-      var danger_color = Color.FromArgb(0xE5, 0x39, 0x35);
+      var dangerColor = Color.FromArgb(0xE5, 0x39, 0x35);
       if (hover)
-        using (var brush = new SolidBrush(danger ? Color.FromArgb(Theme.Dark ? 70 : 35, danger_color) : Theme.Hover))
+        using (var brush = new SolidBrush(danger ? Color.FromArgb(Theme.Dark ? 70 : 35, dangerColor) : Theme.Hover))
           g.FillEllipse(brush, r);
       int size = (int)(18 * dpi);
-      using (var bmp = Icons.Render(icon, hover && danger ? danger_color : Theme.Text, size))
+      using (var bmp = Icons.Render(icon, hover && danger ? dangerColor : Theme.Text, size))
         g.DrawImage(bmp, r.X + (r.Width - size) / 2f, r.Y + (r.Height - size) / 2f, size, size);
     }
 
