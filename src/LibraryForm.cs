@@ -189,7 +189,7 @@ namespace Cappy {
       var g = e.Graphics;
       var iconArea = e.Item.GetBounds(ItemBoundsPortion.Icon);
       var size = thumbs.ImageSize;
-      var spec = new Rectangle(iconArea.X + (iconArea.Width - size.Width) / 2,
+      var card = new Rectangle(iconArea.X + (iconArea.Width - size.Width) / 2,
                                iconArea.Y + (iconArea.Height - size.Height) / 2,
                                size.Width, size.Height);
       bool sel = e.Item.Selected;
@@ -198,14 +198,14 @@ namespace Cappy {
       g.SmoothingMode = SmoothingMode.AntiAlias;
       // The half-pixel inset and one-pixel shrink keep the anti-aliased border inside the cell
       // instead of clipping at its edges.
-      using (var path = Theme.RoundRect(new RectangleF(spec.X + 0.5f, spec.Y + 0.5f, spec.Width - 1, spec.Height - 1), 8 * dpi)) {
+      using (var path = Theme.RoundRect(new RectangleF(card.X + 0.5f, card.Y + 0.5f, card.Width - 1, card.Height - 1), 8 * dpi)) {
         using (var fill = new SolidBrush(sel ? Theme.AccentSoft : Theme.Surface))
         using (var border = new Pen(sel ? Theme.Accent : Theme.Border, sel ? 2 * dpi : 1)) {
           g.FillPath(fill, path);
           // Items whose thumbnail is still loading have no ImageKey, so only the card background
           // and border are drawn for them.
           int idx = string.IsNullOrEmpty(e.Item.ImageKey) ? -1 : thumbs.Images.IndexOfKey(e.Item.ImageKey);
-          if (idx >= 0) thumbs.Draw(g, spec.Location, idx);
+          if (idx >= 0) thumbs.Draw(g, card.Location, idx);
           g.DrawPath(border, path);
         }
       }
@@ -294,13 +294,13 @@ namespace Cappy {
       using (var src = Image.FromStream(ms, false, false))
       {
         var thumb = new Bitmap(size.Width, size.Height);
-        var spec = new Rectangle(pad, pad, size.Width - pad * 2, size.Height - pad * 2 - textHeight);
+        var imageArea = new Rectangle(pad, pad, size.Width - pad * 2, size.Height - pad * 2 - textHeight);
         // The scale is capped at 1, so small captures are centred at their real size and never
         // enlarged.
-        float scale = Math.Min(1f, Math.Min((float)spec.Width / src.Width, (float)spec.Height / src.Height));
+        float scale = Math.Min(1f, Math.Min((float)imageArea.Width / src.Width, (float)imageArea.Height / src.Height));
         // Both sides are at least 1px, so a very thin image still gives a valid rectangle.
         int w = Math.Max(1, (int)(src.Width * scale)), h = Math.Max(1, (int)(src.Height * scale));
-        var drawn = new Rectangle(spec.X + (spec.Width - w) / 2, spec.Y + (spec.Height - h) / 2, w, h);
+        var drawn = new Rectangle(imageArea.X + (imageArea.Width - w) / 2, imageArea.Y + (imageArea.Height - h) / 2, w, h);
         using (var g = Graphics.FromImage(thumb))
         using (var border = new Pen(Theme.Border))
         using (var textBrush = new SolidBrush(Theme.TextMuted))
