@@ -428,12 +428,12 @@ namespace Cappy {
 
       if (hit == null) {
         contextMenu.Items.Add(new ToolStripSeparator());
-        var changeUndo = add("元に戻す", "undo", "Ctrl+Z", Undo);
-        changeUndo.Enabled = undo.Count > 0;
-        var changeRedo = add("やり直し", "redo", "Ctrl+Y", Redo);
-        changeRedo.Enabled = redo.Count > 0;
-        contextMenu.Items.Add(changeUndo);
-        contextMenu.Items.Add(changeRedo);
+        var undoItem = add("元に戻す", "undo", "Ctrl+Z", Undo);
+        undoItem.Enabled = undo.Count > 0;
+        var redoItem = add("やり直し", "redo", "Ctrl+Y", Redo);
+        redoItem.Enabled = redo.Count > 0;
+        contextMenu.Items.Add(undoItem);
+        contextMenu.Items.Add(redoItem);
       }
 
       contextMenu.Show(canvas, location);
