@@ -470,7 +470,7 @@ internal class App : ApplicationContext {
             } catch (Exception) { }
         }
         using (var mem = new MemoryStream(png))
-        using (var img = Image.FromStream(mem)) App.SetClipboard(new Bitmap(img));
+        using (var img = Image.FromStream(mem)) App.SetClipboard(img);
         this.Balloon(message + "\n※ 画像は" + saved + "クリップボードにコピーしました", ToolTipIcon.Warning, onClick, "アップロードできませんでした");
     }
 

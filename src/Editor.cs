@@ -342,9 +342,9 @@ namespace Cappy {
 
     // 編集した画像をクリップボードに渡す
     void CopyImage() {
-      // A fresh bitmap is handed over because the layer is disposed and replaced on the next
+      // SetClipboard hands over a copy, so the layer may be disposed and replaced on the next
       // Rebuild.
-      App.SetClipboard(new Bitmap(layer));
+      App.SetClipboard(layer);
       Flash("画像をクリップボードにコピーしました");
     }
 
