@@ -232,7 +232,8 @@ internal class App : ApplicationContext {
         try { this.config.Save(); }
         catch (Exception ex) { MessageBox.Show("設定を保存できませんでした。\n" + ex.Message, "Cappy"); }
         this.captureItem.ShortcutKeyDisplayString = this.config.hotkey;
-        this.editAfterItem.Checked = this.config.editAfterCapture && account.IsPro;
+        // The edit-after-capture check follows the new config by the account menu's rule.
+        this.UpdateAccountMenu();
         this.tray.Text = "Cappy (" + this.config.hotkey + ")";
         if (this.library != null && !this.library.IsDisposed) this.library.Reload(null);
     }
