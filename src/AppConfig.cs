@@ -74,13 +74,22 @@ namespace Cappy {
             if (modifiers == 0 || !Enum.TryParse(name, out parsed) || (parsed & Keys.Modifiers) != 0
                 || parsed == Keys.ControlKey || parsed == Keys.ShiftKey || parsed == Keys.Menu
                 || parsed == Keys.LWin || parsed == Keys.RWin) return false;
-            string keyName = parsed.ToString();
-            if (parsed >= Keys.D0 && parsed <= Keys.D9) keyName = keyName.Substring(1);
-            string written = ((modifiers & 2) != 0 ? "Ctrl+" : "") + ((modifiers & 4) != 0 ? "Shift+" : "")
-                + ((modifiers & 1) != 0 ? "Alt+" : "") + keyName;
-            if (written != text) { modifiers = 0; return false; }
+            if (HotkeyText((modifiers & 2) != 0, (modifiers & 4) != 0, (modifiers & 1) != 0, parsed) != text) { modifiers = 0; return false; }
             key = parsed;
             return true;
+        }
+
+        // How SettingsForm.HotkeyKeyDown writes a combination, and TryParseHotkey checks it.
+        public static string HotkeyText(bool control, bool shift, bool alt, Keys key) {
+            // Modifiers always come out in the order Ctrl, Shift, Alt. The Windows key is never
+            // recorded.
+            string combo = (control ? "Ctrl+" : "") + (shift ? "Shift+" : "")
+                + (alt ? "Alt+" : "");
+            // For example, Ctrl and Shift with Keys.D1 give "Ctrl+Shift+1". Other keys keep their enum
+            // name, such as "F5" or "NumPad1".
+            string name = key.ToString();       // Keys.D1 is named "D1" but means "1"
+            if (key >= Keys.D0 && key <= Keys.D9) name = name.Substring(1);
+            return combo + name;
         }
     }
 }

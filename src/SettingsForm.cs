@@ -393,16 +393,7 @@ internal class SettingsForm : Form {
             return;
         }
 
-        // Modifiers always come out in the order Ctrl, Shift, Alt. The Windows key is never
-        // recorded.
-        string combo = (e.Control ? "Ctrl+" : "") + (e.Shift ? "Shift+" : "")
-            + (e.Alt ? "Alt+" : "");
-        // For example, Ctrl and Shift with Keys.D1 give "Ctrl+Shift+1". Other keys keep their enum
-        // name, such as "F5" or "NumPad1".
-        string name = key.ToString();       // Keys.D1 is named "D1" but means "1"
-        if (key >= Keys.D0 && key <= Keys.D9) name = name.Substring(1);
-
-        hotkeyBox.Text = combo + name;
+        hotkeyBox.Text = AppConfig.HotkeyText(e.Control, e.Shift, e.Alt, key);
     }
 
     private void Apply() {
